@@ -790,12 +790,12 @@ namespace DomeAscom
 
         /// <summary>
         /// A NetworkStream read timeout surfaces as an IOException wrapping a SocketException with
-        /// TimedOut. Only that case keeps the loop running.
+        /// TimedOut, or WouldBlock under Mono. Only that case keeps the loop running.
         /// </summary>
         private static bool IsReadTimeout(IOException ex)
         {
             var socketException = ex.InnerException as SocketException;
-            return socketException != null && socketException.SocketErrorCode == SocketError.TimedOut;
+            return socketException != null && (socketException.SocketErrorCode == SocketError.TimedOut || socketException.SocketErrorCode == SocketError.WouldBlock);
         }
 
         /// <summary>
