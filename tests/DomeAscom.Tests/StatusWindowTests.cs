@@ -16,8 +16,7 @@ namespace DomeAscom.Tests
 
         public void Dispose()
         {
-            DomeStatusWindow.Hide();
-            TestSupport.WaitUntil(() => FindForm() == null, "the status window to close");
+            TestSupport.CloseStatusWindow();
             controller.Dispose();
         }
 
@@ -64,6 +63,7 @@ namespace DomeAscom.Tests
 
         private DomeStatusForm Show()
         {
+            TestSupport.CloseStatusWindow();
             DomeStatusWindow.Show(controller);
             TestSupport.WaitUntil(() => FindForm() != null && OnForm(FindForm(), () => FindForm().Visible), "the status window");
             return FindForm();

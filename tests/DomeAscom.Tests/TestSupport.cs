@@ -56,6 +56,17 @@ namespace DomeAscom.Tests
         }
 
         /// <summary>
+        /// Closes the status window that earlier tests left. Show and Hide drop what races with
+        /// the window's start or close, so a quick connect and disconnect can leave one open, or
+        /// have one closing that would swallow the next Show.
+        /// </summary>
+        public static void CloseStatusWindow()
+        {
+            DomeStatusWindow.Hide();
+            WaitUntil(() => !Application.OpenForms.OfType<DomeStatusForm>().Any(), "the status window to close");
+        }
+
+        /// <summary>
         /// Every control below the parent, depth first.
         /// </summary>
         public static Control[] AllControls(Control parent)
