@@ -56,14 +56,24 @@ namespace DomeAscom.Tests
         }
 
         /// <summary>
-        /// Closes the status window that earlier tests left. Show and Hide drop what races with
-        /// the window's start or close, so a quick connect and disconnect can leave one open, or
-        /// have one closing that would swallow the next Show.
+        /// Closes the status window that earlier tests left, until none has been open for a second.
+        /// Show and Hide drop what races with the window's start or close, so a quick connect and
+        /// disconnect can leave one opening after the Hide, or one closing that would swallow the
+        /// next Show.
         /// </summary>
         public static void CloseStatusWindow()
         {
-            DomeStatusWindow.Hide();
-            WaitUntil(() => !Application.OpenForms.OfType<DomeStatusForm>().Any(), "the status window to close");
+            Stopwatch quiet = Stopwatch.StartNew();
+            WaitUntil(() =>
+            {
+                if (Application.OpenForms.OfType<DomeStatusForm>().Any())
+                {
+                    DomeStatusWindow.Hide();
+                    quiet.Restart();
+                }
+
+                return quiet.ElapsedMilliseconds > 1000;
+            }, "the status window to close");
         }
 
         /// <summary>
