@@ -74,13 +74,12 @@ namespace DomeAscom.Tests
                 };
 
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-                Assert.Same(settings, dialog.Settings);
-                Assert.Equal("localhost", settings.Host);
-                Assert.Equal(4100, settings.Port);
-                Assert.True(settings.UseSimulator);
-                Assert.Equal("Mount.Two", settings.TelescopeDriverId);
-                Assert.Equal(1.5, settings.SlitWarningMarginAngleDegrees);
-                Assert.Equal(1000, settings.PollIntervalMilliseconds);
+                Assert.Equal("localhost", dialog.Settings.Host);
+                Assert.Equal(4100, dialog.Settings.Port);
+                Assert.True(dialog.Settings.UseSimulator);
+                Assert.Equal("Mount.Two", dialog.Settings.TelescopeDriverId);
+                Assert.Equal(1.5, dialog.Settings.SlitWarningMarginAngleDegrees);
+                Assert.Equal(1000, dialog.Settings.PollIntervalMilliseconds);
             }
         }
 
@@ -99,8 +98,8 @@ namespace DomeAscom.Tests
                 };
 
                 Assert.Equal(DialogResult.Cancel, dialog.ShowDialog());
-                Assert.Equal("127.0.0.1", settings.Host);
-                Assert.False(settings.UseSimulator);
+                Assert.Equal("127.0.0.1", dialog.Settings.Host);
+                Assert.False(dialog.Settings.UseSimulator);
             }
         }
 
