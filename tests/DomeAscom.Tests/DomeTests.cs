@@ -3,6 +3,7 @@
  * and called through IDomeV2 only.
  */
 using System;
+using System.Threading;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
@@ -56,7 +57,7 @@ namespace DomeAscom.Tests
             dome.AbortSlew();
             Assert.False(dome.Slewing);
             double stopped = dome.Azimuth;
-            System.Threading.Thread.Sleep(300);
+            Thread.Sleep(300);
             Assert.Equal(stopped, dome.Azimuth);
 
             dome.FindHome();

@@ -60,7 +60,7 @@ namespace DomeAscom.Tests
             using (NissinDomeController controller = CreateController(MountId))
             {
                 TestSupport.CloseStatusWindow();
-                ASCOM.DeviceInterface.IDomeV2 dome = new Dome(controller);
+                IDomeV2 dome = new Dome(controller);
                 dome.Connected = true;
                 board.WaitFor(":J1#");
                 TestSupport.WaitUntil(() => dome.Action("SlitWarning", string.Empty).StartsWith(CurrentWarning, StringComparison.Ordinal), "the warning");
@@ -89,7 +89,7 @@ namespace DomeAscom.Tests
             using (BoardProcess board = new BoardProcess())
             using (NissinDomeController controller = CreateController("No.Such.Mount"))
             {
-                ASCOM.DeviceInterface.IDomeV2 dome = new Dome(controller);
+                IDomeV2 dome = new Dome(controller);
                 dome.Connected = true;
                 board.WaitFor(":J9#");
                 Assert.Equal("unknown", dome.Action("SideOfPier", string.Empty));
