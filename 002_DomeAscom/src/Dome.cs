@@ -39,10 +39,11 @@ namespace DomeAscom
     private static IDomeController sharedController;
 
     /// <summary>
-    /// Fixed at construction. The internal constructor lets a caller supply any controller in place
-    /// of the shared one.
+    /// Set at construction, and to the new shared controller when this instance's setup dialog is
+    /// confirmed. The internal constructor lets a caller supply any controller in place of the
+    /// shared one.
     /// </summary>
-    private readonly IDomeController controller;
+    private IDomeController controller;
     private bool slaved;
 
     public Dome()
@@ -408,7 +409,7 @@ namespace DomeAscom
 
     /// <summary>
     /// Edits a freshly loaded copy of the settings. Only OK saves them and rebuilds the shared
-    /// controller, and Dome instances created after that use the new controller.
+    /// controller, and this instance and Dome instances created after that use the new controller.
     /// </summary>
     public void SetupDialog()
     {
@@ -418,6 +419,7 @@ namespace DomeAscom
         {
           dialog.Settings.Save();
           ResetSharedController(dialog.Settings);
+          controller = GetSharedController();
         }
       }
     }

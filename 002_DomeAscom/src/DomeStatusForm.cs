@@ -550,13 +550,22 @@ namespace DomeAscom
 
         /// <summary>
         /// Single gate shared by all commands. A null controller and a disconnected one are treated
-        /// the same and both write NOT CONNECTED to the status strip.
+        /// the same and both write NOT CONNECTED to the status strip. A Connected getter that
+        /// throws shows its message in red, as a failing command does.
         /// </summary>
         private bool CanSendCommand(IDomeController currentController)
         {
-            if (currentController == null || !currentController.Connected)
+            try
             {
-                SetCommandStatus("NOT CONNECTED", LampRed);
+                if (currentController == null || !currentController.Connected)
+                {
+                    SetCommandStatus("NOT CONNECTED", LampRed);
+                    return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                SetCommandStatus(ex.Message, LampRed);
                 return false;
             }
 

@@ -104,17 +104,42 @@ namespace DomeAscom
         }
       };
 
+      // The handle exists before the form is published, so Show and Hide reach the form from then
+      // on.
+      IntPtr handle = newForm.Handle;
+      IDomeController controllerNow;
       lock (SyncRoot)
       {
-        form = newForm;
+        // A Hide since the controller was read leaves none pending, so no window opens; a Show
+        // since then leaves a newer one for the form.
+        controllerNow = pendingController;
+        if (controllerNow != null)
+        {
+          form = newForm;
+        }
+        else
+        {
+          uiThread = null;
+        }
+      }
+
+      if (controllerNow == null)
+      {
+        newForm.Close();
+        return;
+      }
+
+      if (controllerNow != controllerForForm)
+      {
+        newForm.SetController(controllerNow);
       }
 
       Application.Run(newForm);
     }
 
     /// <summary>
-    /// Does nothing before the handle exists or after disposal, so calls that race with startup or
-    /// closing are dropped.
+    /// Does nothing without a handle or after disposal. A published form has its handle from the
+    /// start, so only calls that race with closing are dropped.
     /// </summary>
     private static void BeginInvoke(Control control, MethodInvoker action)
     {

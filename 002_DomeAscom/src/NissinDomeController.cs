@@ -69,7 +69,8 @@ namespace DomeAscom
         private bool receivedAzimuthDuringMove;
         private double rawAzimuth;
         /// <summary>
-        /// Every position frame resets this to 0, so after any frame azimuth equals rawAzimuth.
+        /// Set by SyncToAzimuth. Position frames add it to rawAzimuth to give azimuth, and a $
+        /// home frame resets it to 0.
         /// </summary>
         private double syncOffset;
         private double azimuth;
@@ -393,6 +394,7 @@ namespace DomeAscom
         /// </summary>
         public void Park()
         {
+            this.EnsureConnected();
             double park;
             lock (this.syncRoot)
             {
@@ -445,17 +447,20 @@ namespace DomeAscom
 
         /// <summary>
         /// Moves relative to the current azimuth. Any negative direction turns one way; zero or
-        /// positive turns the other. Zero, negative, NaN or infinite degrees return without
-        /// sending, after the connection check. Example: azimuth 350, direction 1 and 20 degrees
-        /// give a target of 10.
+        /// positive turns the other. Steps under half a degree, which round to no command, NaN or
+        /// infinite degrees return without sending, after the connection check. Steps over 360
+        /// degrees turn 360, as the step command does. Example: azimuth 350, direction 1 and 20
+        /// degrees give a target of 10.
         /// </summary>
         public void RotateDomeByStep(double direction, double degrees)
         {
             this.EnsureConnected();
-            if (degrees <= 0 || double.IsNaN(degrees) || double.IsInfinity(degrees))
+            if (degrees < 0.5 || double.IsNaN(degrees) || double.IsInfinity(degrees))
             {
                 return;
             }
+
+            degrees = Math.Min(degrees, 360);
 
             var sign = direction < 0 ? -1 : 1;
             lock (this.syncRoot)
@@ -482,7 +487,8 @@ namespace DomeAscom
         /// Target and hardware azimuth are computed under the lock. Hardware is the request minus
         /// syncOffset, both wrapped to 0–360, so -30 becomes 330. The mount is queried after the
         /// lock is released, because ASCOM calls can be slow and would otherwise block the reader
-        /// thread.
+        /// thread. A move request that fails ends the move, parking included, before the error
+        /// reaches the caller.
         /// </summary>
         private void SlewToAzimuth(double requestedAzimuth, bool includeTelescopeContext)
         {
@@ -501,19 +507,34 @@ namespace DomeAscom
             }
 
             var context = includeTelescopeContext ? this.ReadTelescopeMoveContext() : default(TelescopeMoveContext);
-            this.SendAzimuthMoveRequest(hardware, context);
+            try
+            {
+                this.SendAzimuthMoveRequest(hardware, context);
+            }
+            catch
+            {
+                lock (this.syncRoot)
+                {
+                    this.rotationMoving = false;
+                    this.parking = false;
+                    this.targetAzimuth = null;
+                }
+                throw;
+            }
         }
 
         /// <summary>
-        /// Clears syncOffset, then requests fresh status and sends q. The next position frame then
-        /// defines the reported azimuth.
+        /// Sets syncOffset so that the reported azimuth becomes the synced one, then requests fresh
+        /// status and sends q. Later position frames add the offset to the board's azimuth.
+        /// Example: board at 120, sync to 100 gives an offset of -20.
         /// </summary>
         public void SyncToAzimuth(double syncedAzimuth)
         {
             this.EnsureConnected();
             lock (this.syncRoot)
             {
-                this.syncOffset = 0;
+                this.syncOffset = NormalizeSignedOffset(syncedAzimuth - this.rawAzimuth);
+                this.azimuth = NormalizeAzimuth(this.rawAzimuth + this.syncOffset);
             }
 
             this.SendCommand(":T#");
@@ -859,8 +880,7 @@ namespace DomeAscom
                     if (double.TryParse(frame.Substring(1), NumberStyles.Number, CultureInfo.InvariantCulture, out parsed))
                     {
                         this.rawAzimuth = NormalizeAzimuth(parsed);
-                        this.syncOffset = 0;
-                        this.azimuth = this.rawAzimuth;
+                        this.azimuth = NormalizeAzimuth(this.rawAzimuth + this.syncOffset);
                         this.receivedDomeAzimuth = true;
                         this.receivedAzimuthDuringMove = true;
                         // Home and park allow half a degree, measured across north: 359.7 is 0.3
@@ -1395,8 +1415,7 @@ namespace DomeAscom
             }
 
             this.rawAzimuth = NormalizeAzimuth(parsedAzimuth);
-            this.syncOffset = 0;
-            this.azimuth = this.rawAzimuth;
+            this.azimuth = NormalizeAzimuth(this.rawAzimuth + this.syncOffset);
             this.receivedDomeAzimuth = true;
             this.altitude = Math.Max(-90, Math.Min(90, parsedAltitude));
             this.atHome = AngularDistance(this.azimuth, 0) < 0.5;

@@ -3,7 +3,9 @@
  * and called through IDomeV2 only.
  */
 using System;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
@@ -104,6 +106,23 @@ namespace DomeAscom.Tests
         }
 
         [Fact]
+        public void SetupDialogAppliesToTheSameDriver()
+        {
+            ConfirmSetupDialog(false);
+            try
+            {
+                Assert.Throws<DriverException>(() => dome.Connected = true);
+            }
+            finally
+            {
+                ConfirmSetupDialog(true);
+            }
+
+            dome.Connected = true;
+            Assert.True(dome.Connected);
+        }
+
+        [Fact]
         public void RegisterAndUnregisterTheProfileEntry()
         {
             using (Profile profile = new Profile())
@@ -119,6 +138,32 @@ namespace DomeAscom.Tests
                 Dome.UnregisterASCOM(typeof(Dome));
                 Assert.False(profile.IsRegistered(TestSupport.DomeId));
             }
+        }
+
+        /// <summary>
+        /// Runs the driver's setup dialog and presses OK once it is up, with the simulator ticked
+        /// or with the hardware controller pointed at 127.0.0.1 port 4031, where nothing listens.
+        /// </summary>
+        private void ConfirmSetupDialog(bool useSimulator)
+        {
+            Thread caller = Thread.CurrentThread;
+            EventHandler confirm = null;
+            confirm = delegate
+            {
+                SettingsDialog dialog = Application.OpenForms.OfType<SettingsDialog>().FirstOrDefault();
+                if (Thread.CurrentThread != caller || dialog == null || !dialog.Visible)
+                {
+                    return;
+                }
+
+                Application.Idle -= confirm;
+                dialog.Controls.Find("Host", true).Single().Text = "127.0.0.1";
+                dialog.Controls.Find("Port", true).Single().Text = "4031";
+                ((CheckBox)dialog.Controls.Find("UseSimulator", true).Single()).Checked = useSimulator;
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+            Application.Idle += confirm;
+            dome.SetupDialog();
         }
     }
 }

@@ -4,6 +4,9 @@
  * that the status window uses.
  */
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using Xunit;
@@ -83,6 +86,15 @@ namespace DomeAscom.Tests
             dome.SlewToAzimuth(120);
             board.WaitFor("/azmove?az=120");
             TestSupport.WaitUntil(() => dome.Azimuth == 120.0 && !dome.Slewing, "the slew to 120");
+            board.Clear();
+            dome.SyncToAzimuth(100);
+            board.WaitFor("q");
+            Thread.Sleep(300);
+            Assert.Equal(100.0, dome.Azimuth);
+            dome.SlewToAzimuth(110);
+            board.WaitFor("/azmove?az=130");
+            TestSupport.WaitUntil(() => dome.Azimuth == 110.0 && !dome.Slewing, "the slew to 110");
+            dome.SyncToAzimuth(120);
 
             controller.RotateDomeByStep(1, 5);
             board.WaitFor(":R5#");
@@ -124,6 +136,24 @@ namespace DomeAscom.Tests
 
             Assert.Equal("pierEast", dome.Action("SideOfPier", "e"));
             board.WaitFor(":J1#");
+        }
+
+        [Fact]
+        public void FailedMoveRequestEndsTheMove()
+        {
+            board.Dispose();
+            TcpListener commandsOnly = new TcpListener(IPAddress.Loopback, 4030);
+            commandsOnly.Start();
+            try
+            {
+                dome.Connected = true;
+                Assert.Throws<DriverException>(() => dome.SlewToAzimuth(90));
+                Assert.False(dome.Slewing);
+            }
+            finally
+            {
+                commandsOnly.Stop();
+            }
         }
 
         [Fact]

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using ASCOM.DeviceInterface;
 using Xunit;
@@ -33,6 +34,16 @@ namespace DomeAscom.Tests
 
             DomeStatusWindow.Hide();
             TestSupport.WaitUntil(() => form.IsDisposed && FindForm() == null, "Hide to close the window");
+        }
+
+        [Fact]
+        public void HideRightAfterShowOpensNoWindow()
+        {
+            TestSupport.CloseStatusWindow();
+            DomeStatusWindow.Show(controller);
+            DomeStatusWindow.Hide();
+            Thread.Sleep(2000);
+            Assert.Null(FindForm());
         }
 
         [Fact]

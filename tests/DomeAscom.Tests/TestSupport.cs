@@ -57,9 +57,8 @@ namespace DomeAscom.Tests
 
         /// <summary>
         /// Closes the status window that earlier tests left, until none has been open for a second.
-        /// Show and Hide drop what races with the window's start or close, so a quick connect and
-        /// disconnect can leave one opening after the Hide, or one closing that would swallow the
-        /// next Show.
+        /// Show and Hide drop what races with the window's close, so a window still closing would
+        /// swallow the next Show.
         /// </summary>
         public static void CloseStatusWindow()
         {
