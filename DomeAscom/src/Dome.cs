@@ -21,7 +21,7 @@ using ASCOM.DriverAccess;
 namespace DomeAscom
 {
   [Guid("221b2d1f-4ac1-4175-962f-40021853bc3e")]
-  [ProgId("ASCOM.DomeAscom.Dome")]
+  [ProgId(DriverConstants.DriverId)]
   [ClassInterface(ClassInterfaceType.None)]
   [ComVisible(true)]
   public sealed class Dome : IDomeV2
@@ -93,7 +93,7 @@ namespace DomeAscom
     {
       get
       {
-        return "DaldaZa dome driver";
+        return DriverConstants.DriverDescription;
       }
     }
 
@@ -125,7 +125,7 @@ namespace DomeAscom
     {
       get
       {
-        return "DaldaZa";
+        return DriverConstants.DriverName;
       }
     }
 
@@ -456,8 +456,8 @@ namespace DomeAscom
     {
       using (Profile profile = new Profile())
       {
-        profile.DeviceType = "Dome";
-        profile.Register("ASCOM.DomeAscom.Dome", "DaldaZa");
+        profile.DeviceType = DriverConstants.DeviceType;
+        profile.Register(DriverConstants.DriverId, DriverConstants.DriverName);
       }
     }
 
@@ -466,8 +466,8 @@ namespace DomeAscom
     {
       using (Profile profile = new Profile())
       {
-        profile.DeviceType = "Dome";
-        profile.Unregister("ASCOM.DomeAscom.Dome");
+        profile.DeviceType = DriverConstants.DeviceType;
+        profile.Unregister(DriverConstants.DriverId);
       }
     }
 

@@ -329,17 +329,17 @@ namespace DomeAscom
             {
                 using (Profile profile = new Profile())
                 {
-                    profile.DeviceType = "Dome";
-                    settings.Host = profile.GetValue("ASCOM.DomeAscom.Dome", HostKey, string.Empty, DefaultHost);
-                    settings.Port = ParseInt(profile.GetValue("ASCOM.DomeAscom.Dome", PortKey, string.Empty, DefaultPort.ToString(CultureInfo.InvariantCulture)), DefaultPort);
-                    settings.UseSimulator = ParseBool(profile.GetValue("ASCOM.DomeAscom.Dome", UseSimulatorKey, string.Empty, "false"), false);
-                    settings.PollIntervalMilliseconds = ParseInt(profile.GetValue("ASCOM.DomeAscom.Dome", PollIntervalKey, string.Empty, DefaultPollIntervalMilliseconds.ToString(CultureInfo.InvariantCulture)), DefaultPollIntervalMilliseconds);
-                    settings.ConnectTimeoutMilliseconds = ParseInt(profile.GetValue("ASCOM.DomeAscom.Dome", ConnectTimeoutKey, string.Empty, DefaultConnectTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture)), DefaultConnectTimeoutMilliseconds);
-                    settings.TelescopeDriverId = profile.GetValue("ASCOM.DomeAscom.Dome", TelescopeDriverIdKey, string.Empty, string.Empty);
-                    settings.PreferDestinationSideOfPier = ParseBool(profile.GetValue("ASCOM.DomeAscom.Dome", PreferDestinationSideOfPierKey, string.Empty, "true"), true);
-                    settings.AutoCheckTelescopeSideOfPierOnConnect = ParseBool(profile.GetValue("ASCOM.DomeAscom.Dome", AutoCheckTelescopeSideOfPierOnConnectKey, string.Empty, "true"), true);
-                    settings.SlitInterferencePredictionEnabled = ParseBool(profile.GetValue("ASCOM.DomeAscom.Dome", SlitInterferencePredictionEnabledKey, string.Empty, "false"), false);
-                    settings.SlitWarningMarginAngleDegrees = ParseDouble(profile.GetValue("ASCOM.DomeAscom.Dome", SlitWarningMarginAngleDegreesKey, string.Empty, DefaultSlitWarningMarginAngleDegrees.ToString(CultureInfo.InvariantCulture)), DefaultSlitWarningMarginAngleDegrees);
+                    profile.DeviceType = DriverConstants.DeviceType;
+                    settings.Host = profile.GetValue(DriverConstants.DriverId, HostKey, string.Empty, DefaultHost);
+                    settings.Port = ParseInt(profile.GetValue(DriverConstants.DriverId, PortKey, string.Empty, DefaultPort.ToString(CultureInfo.InvariantCulture)), DefaultPort);
+                    settings.UseSimulator = ParseBool(profile.GetValue(DriverConstants.DriverId, UseSimulatorKey, string.Empty, "false"), false);
+                    settings.PollIntervalMilliseconds = ParseInt(profile.GetValue(DriverConstants.DriverId, PollIntervalKey, string.Empty, DefaultPollIntervalMilliseconds.ToString(CultureInfo.InvariantCulture)), DefaultPollIntervalMilliseconds);
+                    settings.ConnectTimeoutMilliseconds = ParseInt(profile.GetValue(DriverConstants.DriverId, ConnectTimeoutKey, string.Empty, DefaultConnectTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture)), DefaultConnectTimeoutMilliseconds);
+                    settings.TelescopeDriverId = profile.GetValue(DriverConstants.DriverId, TelescopeDriverIdKey, string.Empty, string.Empty);
+                    settings.PreferDestinationSideOfPier = ParseBool(profile.GetValue(DriverConstants.DriverId, PreferDestinationSideOfPierKey, string.Empty, "true"), true);
+                    settings.AutoCheckTelescopeSideOfPierOnConnect = ParseBool(profile.GetValue(DriverConstants.DriverId, AutoCheckTelescopeSideOfPierOnConnectKey, string.Empty, "true"), true);
+                    settings.SlitInterferencePredictionEnabled = ParseBool(profile.GetValue(DriverConstants.DriverId, SlitInterferencePredictionEnabledKey, string.Empty, "false"), false);
+                    settings.SlitWarningMarginAngleDegrees = ParseDouble(profile.GetValue(DriverConstants.DriverId, SlitWarningMarginAngleDegreesKey, string.Empty, DefaultSlitWarningMarginAngleDegrees.ToString(CultureInfo.InvariantCulture)), DefaultSlitWarningMarginAngleDegrees);
                 }
             }
             catch
@@ -366,20 +366,20 @@ namespace DomeAscom
 
             using (Profile profile = new Profile())
             {
-                profile.DeviceType = "Dome";
-                profile.WriteValue("ASCOM.DomeAscom.Dome", HostKey, Host);
+                profile.DeviceType = DriverConstants.DeviceType;
+                profile.WriteValue(DriverConstants.DriverId, HostKey, Host);
                 // Integers and the double are written with invariant culture, matching the
                 // invariant parsing in Load, so the values round-trip whatever the machine's
                 // locale.
-                profile.WriteValue("ASCOM.DomeAscom.Dome", PortKey, Port.ToString(CultureInfo.InvariantCulture));
-                profile.WriteValue("ASCOM.DomeAscom.Dome", UseSimulatorKey, UseSimulator ? "true" : "false");
-                profile.WriteValue("ASCOM.DomeAscom.Dome", PollIntervalKey, PollIntervalMilliseconds.ToString(CultureInfo.InvariantCulture));
-                profile.WriteValue("ASCOM.DomeAscom.Dome", ConnectTimeoutKey, ConnectTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture));
-                profile.WriteValue("ASCOM.DomeAscom.Dome", TelescopeDriverIdKey, TelescopeDriverId ?? string.Empty);
-                profile.WriteValue("ASCOM.DomeAscom.Dome", PreferDestinationSideOfPierKey, PreferDestinationSideOfPier ? "true" : "false");
-                profile.WriteValue("ASCOM.DomeAscom.Dome", AutoCheckTelescopeSideOfPierOnConnectKey, AutoCheckTelescopeSideOfPierOnConnect ? "true" : "false");
-                profile.WriteValue("ASCOM.DomeAscom.Dome", SlitInterferencePredictionEnabledKey, SlitInterferencePredictionEnabled ? "true" : "false");
-                profile.WriteValue("ASCOM.DomeAscom.Dome", SlitWarningMarginAngleDegreesKey, SlitWarningMarginAngleDegrees.ToString(CultureInfo.InvariantCulture));
+                profile.WriteValue(DriverConstants.DriverId, PortKey, Port.ToString(CultureInfo.InvariantCulture));
+                profile.WriteValue(DriverConstants.DriverId, UseSimulatorKey, UseSimulator ? "true" : "false");
+                profile.WriteValue(DriverConstants.DriverId, PollIntervalKey, PollIntervalMilliseconds.ToString(CultureInfo.InvariantCulture));
+                profile.WriteValue(DriverConstants.DriverId, ConnectTimeoutKey, ConnectTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture));
+                profile.WriteValue(DriverConstants.DriverId, TelescopeDriverIdKey, TelescopeDriverId ?? string.Empty);
+                profile.WriteValue(DriverConstants.DriverId, PreferDestinationSideOfPierKey, PreferDestinationSideOfPier ? "true" : "false");
+                profile.WriteValue(DriverConstants.DriverId, AutoCheckTelescopeSideOfPierOnConnectKey, AutoCheckTelescopeSideOfPierOnConnect ? "true" : "false");
+                profile.WriteValue(DriverConstants.DriverId, SlitInterferencePredictionEnabledKey, SlitInterferencePredictionEnabled ? "true" : "false");
+                profile.WriteValue(DriverConstants.DriverId, SlitWarningMarginAngleDegreesKey, SlitWarningMarginAngleDegrees.ToString(CultureInfo.InvariantCulture));
             }
         }
 
