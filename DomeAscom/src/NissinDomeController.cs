@@ -1164,7 +1164,7 @@ namespace DomeAscom
                 {
                     domeRadius = this.settings.DomeDiameterCentimeters > 0
                         ? this.settings.DomeDiameterCentimeters / 2.0
-                        : 200.0;
+                        : DriverSettings.DefaultDomeRadiusCentimeters;
                 }
             }
 

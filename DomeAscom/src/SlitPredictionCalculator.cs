@@ -452,7 +452,7 @@ namespace DomeAscom
                 || double.IsNaN(domeRadiusCentimeters)
                 || double.IsInfinity(domeRadiusCentimeters))
             {
-                domeRadiusCentimeters = 200.0;
+                domeRadiusCentimeters = DriverSettings.DefaultDomeRadiusCentimeters;
             }
 
             double TargetAltitudeRad = ToRadians(targetAltitude);
@@ -536,7 +536,7 @@ namespace DomeAscom
                 || double.IsNaN(domeRadiusCentimeters)
                 || double.IsInfinity(domeRadiusCentimeters))
             {
-                domeRadiusCentimeters = 200.0;
+                domeRadiusCentimeters = DriverSettings.DefaultDomeRadiusCentimeters;
             }
 
             double altitudeRad = ToRadians(targetAltitude);
