@@ -455,40 +455,40 @@ namespace DomeAscom
                 domeRadiusCentimeters = DriverSettings.DefaultDomeRadiusCentimeters;
             }
 
-            double TargetAltitudeRad = ToRadians(targetAltitude);
-            double TargetAzimuthRad = ToRadians(targetAzimuth);
-            double CosAlt = Math.Cos(TargetAltitudeRad);
-            double Dx = CosAlt * Math.Sin(TargetAzimuthRad);
-            double Dy = CosAlt * Math.Cos(TargetAzimuthRad);
-            double Dz = Math.Sin(TargetAltitudeRad);
+            double altitudeRad = ToRadians(targetAltitude);
+            double azimuthRad = ToRadians(targetAzimuth);
+            double cosAlt = Math.Cos(altitudeRad);
+            double dx = cosAlt * Math.Sin(azimuthRad);
+            double dy = cosAlt * Math.Cos(azimuthRad);
+            double dz = Math.Sin(altitudeRad);
 
-            double GemEast;
-            double GemNorth;
-            double GemUp;
+            double gemEast;
+            double gemNorth;
+            double gemUp;
             CalculateGemOffset3d(
-                TargetAltitudeRad,
-                TargetAzimuthRad,
+                altitudeRad,
+                azimuthRad,
                 pierSide,
                 siteLatitudeDegrees,
                 settings,
-                out GemEast,
-                out GemNorth,
-                out GemUp);
-            double RelativeEast = settings.DomeOffsetEastWestCentimeters + GemEast;
-            double RelativeNorth = settings.DomeOffsetNorthSouthCentimeters + GemNorth;
-            double RelativeUp = settings.DomeOffsetHeightCentimeters + GemUp;
+                out gemEast,
+                out gemNorth,
+                out gemUp);
+            double relativeEast = settings.DomeOffsetEastWestCentimeters + gemEast;
+            double relativeNorth = settings.DomeOffsetNorthSouthCentimeters + gemNorth;
+            double relativeUp = settings.DomeOffsetHeightCentimeters + gemUp;
 
-            double LineDot = RelativeEast * Dx + RelativeNorth * Dy + RelativeUp * Dz;
-            double CenterDistanceSquared =
-                RelativeEast * RelativeEast
-                + RelativeNorth * RelativeNorth
-                + RelativeUp * RelativeUp;
-            double Discriminant =
-                LineDot * LineDot
+            double lineDot = relativeEast * dx + relativeNorth * dy + relativeUp * dz;
+            double centerDistanceSquared =
+                relativeEast * relativeEast
+                + relativeNorth * relativeNorth
+                + relativeUp * relativeUp;
+            double discriminant =
+                lineDot * lineDot
                 + domeRadiusCentimeters * domeRadiusCentimeters
-                - CenterDistanceSquared;
+                - centerDistanceSquared;
 
-            if (Discriminant < 0.0)
+            if (discriminant < 0.0)
             {
                 return new DomeSlitProjection
                 {
@@ -497,14 +497,14 @@ namespace DomeAscom
                 };
             }
 
-            double t = -LineDot + Math.Sqrt(Discriminant);
-            double SlitEast = RelativeEast + t * Dx;
-            double SlitNorth = RelativeNorth + t * Dy;
+            double t = -lineDot + Math.Sqrt(discriminant);
+            double slitEast = relativeEast + t * dx;
+            double slitNorth = relativeNorth + t * dy;
 
             return new DomeSlitProjection
             {
-                Azimuth = NormalizeAzimuth(ToDegrees(Math.Atan2(SlitEast, SlitNorth))),
-                AzToleranceDegrees = CalculateSlitWidthAzTolerance(SlitEast, SlitNorth, settings)
+                Azimuth = NormalizeAzimuth(ToDegrees(Math.Atan2(slitEast, slitNorth))),
+                AzToleranceDegrees = CalculateSlitWidthAzTolerance(slitEast, slitNorth, settings)
             };
         }
 
