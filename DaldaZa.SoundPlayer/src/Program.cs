@@ -98,16 +98,16 @@ namespace DaldaZa.SoundPlayer {
                 timer.Tick += TimerTick;
 
                 try {
-                    Type player_type = Type.GetTypeFromProgID("WMPlayer.OCX");
+                    Type playerType = Type.GetTypeFromProgID("WMPlayer.OCX");
                     // GetTypeFromProgID returns null when the ProgID is not registered, which
                     // yields exit code 2.
-                    if (player_type == null) {
+                    if (playerType == null) {
                         ExitCode = 2;
                         ExitThread();
                         return;
                     }
 
-                    player = Activator.CreateInstance(player_type);
+                    player = Activator.CreateInstance(playerType);
                     settings = GetComProperty(player, "settings");
                     controls = GetComProperty(player, "controls");
 

@@ -45,7 +45,7 @@ namespace DomeAscom
     [DllImport("winmm.dll", EntryPoint = "mciGetErrorString", CharSet = CharSet.Unicode)]
     private static extern bool mciGetErrorString(int errorCode, StringBuilder errorText, int errorTextSize);
 
-    public static void Play()
+    public static void PlayConnect()
     {
       Play(ConnectSoundFileName);
     }

@@ -75,7 +75,7 @@ namespace DomeAscom
           DomeStatusWindow.Show(controller);
           if (!wasConnected && controller.Connected)
           {
-            ConnectionSoundPlayer.Play();
+            ConnectionSoundPlayer.PlayConnect();
           }
         }
         else

@@ -560,13 +560,13 @@ namespace DomeAscom
             {
                 // BeginConnect plus a wait on its handle gives a connect timeout. When it expires,
                 // the client is closed and a DriverException is raised.
-                var connectTask = tcp.BeginConnect(this.settings.Host, this.settings.Port, null, null);
-                if (!connectTask.AsyncWaitHandle.WaitOne(this.settings.ConnectTimeoutMilliseconds))
+                var connectResult = tcp.BeginConnect(this.settings.Host, this.settings.Port, null, null);
+                if (!connectResult.AsyncWaitHandle.WaitOne(this.settings.ConnectTimeoutMilliseconds))
                 {
                     tcp.Close();
                     throw new DriverException("Timed out connecting to Teensy dome controller.");
                 }
-                tcp.EndConnect(connectTask);
+                tcp.EndConnect(connectResult);
                 var networkStream = tcp.GetStream();
                 // The 250 ms read timeout makes the blocked ReadByte in ReadLoop return regularly,
                 // so the loop can notice cancellation.
@@ -1001,32 +1001,32 @@ namespace DomeAscom
                 return;
             }
 
-            Telescope orphan = null;
+            Telescope mount = null;
             var connectedByThisController = false;
             try
             {
-                orphan = new Telescope(this.settings.TelescopeDriverId);
-                if (!orphan.Connected)
+                mount = new Telescope(this.settings.TelescopeDriverId);
+                if (!mount.Connected)
                 {
-                    orphan.Connected = true;
+                    mount.Connected = true;
                     connectedByThisController = true;
                 }
 
                 lock (this.syncRoot)
                 {
-                    this.telescope = orphan;
+                    this.telescope = mount;
                     this.telescopeConnectedByThisController = connectedByThisController;
                 }
             }
             catch
             {
-                if (orphan != null)
+                if (mount != null)
                 {
                     try
                     {
-                        if (connectedByThisController && orphan.Connected)
+                        if (connectedByThisController && mount.Connected)
                         {
-                            orphan.Connected = false;
+                            mount.Connected = false;
                         }
                     }
                     catch
@@ -1034,7 +1034,7 @@ namespace DomeAscom
                     }
                     try
                     {
-                        orphan.Dispose();
+                        mount.Dispose();
                     }
                     catch
                     {
@@ -1050,26 +1050,26 @@ namespace DomeAscom
         /// </summary>
         private void DisconnectTelescopeSideOfPierSource()
         {
-            Telescope orphan;
+            Telescope mount;
             bool connectedByThisController;
             lock (this.syncRoot)
             {
-                orphan = this.telescope;
+                mount = this.telescope;
                 connectedByThisController = this.telescopeConnectedByThisController;
                 this.telescope = null;
                 this.telescopeConnectedByThisController = false;
             }
 
-            if (orphan == null)
+            if (mount == null)
             {
                 return;
             }
 
             try
             {
-                if (connectedByThisController && orphan.Connected)
+                if (connectedByThisController && mount.Connected)
                 {
-                    orphan.Connected = false;
+                    mount.Connected = false;
                 }
             }
             catch
@@ -1078,7 +1078,7 @@ namespace DomeAscom
 
             try
             {
-                orphan.Dispose();
+                mount.Dispose();
             }
             catch
             {
