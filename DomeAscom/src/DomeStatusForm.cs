@@ -11,6 +11,7 @@
  */
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 using ASCOM.DeviceInterface;
 
@@ -515,7 +516,7 @@ namespace DomeAscom
             {
                 // The label uses the invariant culture with one decimal. A right click with "7,25"
                 // under a comma-decimal culture parses to 7.25 and shows "RIGHT 7.3 SENT".
-                ExecuteControllerCommand((direction < 0 ? "LEFT " : "RIGHT ") + step.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), delegate(IDomeController c)
+                ExecuteControllerCommand((direction < 0 ? "LEFT " : "RIGHT ") + step.ToString("0.0", CultureInfo.InvariantCulture), delegate(IDomeController c)
                 {
                     c.RotateDomeByStep(direction, step);
                 });
@@ -542,7 +543,7 @@ namespace DomeAscom
             // Wraps the target into [0, 360) before sending. For example, 725 becomes 5 and -30
             // becomes 330, and the wrapped value is what the label shows.
             target = NormalizeAzimuth(target);
-            ExecuteControllerCommand("GOTO " + target.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), delegate(IDomeController c)
+            ExecuteControllerCommand("GOTO " + target.ToString("0.0", CultureInfo.InvariantCulture), delegate(IDomeController c)
             {
                 c.SlewToDomeAzimuth(target);
             });
@@ -597,8 +598,8 @@ namespace DomeAscom
 
             string text = textBox.Text.Trim();
             // When both parses fail, value is forced to 0 so the out parameter is always defined.
-            if (!double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value)
-                && !double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
+                && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 value = 0.0;
                 return false;
@@ -663,7 +664,7 @@ namespace DomeAscom
 
                 // Always formats with the invariant culture and one decimal, so the readout uses a
                 // dot regardless of the system locale.
-                azimuthValue.Text = currentController.Azimuth.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " deg";
+                azimuthValue.Text = currentController.Azimuth.ToString("0.0", CultureInfo.InvariantCulture) + " deg";
                 SetShutterIndicator(currentController.ShutterStatus, currentController.RainDetected);
                 // Slewing is read twice, once for the text and once for the colour. The lamp is
                 // amber while moving and green when idle.

@@ -195,7 +195,7 @@ namespace DomeAscom
             // check.
             if (sideOfPier != 1 && sideOfPier != -1 && sideOfPier != 9)
             {
-                throw new ASCOM.InvalidValueException("SideOfPier", sideOfPier.ToString(), "1, -1, or 9");
+                throw new InvalidValueException("SideOfPier", sideOfPier.ToString(), "1, -1, or 9");
             }
 
             lock (syncRoot)
@@ -373,7 +373,7 @@ namespace DomeAscom
         {
             if (!connected)
             {
-                throw new ASCOM.NotConnectedException("Dome is not connected.");
+                throw new NotConnectedException("Dome is not connected.");
             }
         }
 
