@@ -161,10 +161,10 @@ namespace DomeAscom
         }
       }
 
-      string currentDirectoryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SoundDirectoryName, soundFileName);
-      if (File.Exists(currentDirectoryPath))
+      string baseDirectoryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SoundDirectoryName, soundFileName);
+      if (File.Exists(baseDirectoryPath))
       {
-        return currentDirectoryPath;
+        return baseDirectoryPath;
       }
 
       // The embedded resource is the last source. Extraction writes to the per-user folder, so a
@@ -175,7 +175,7 @@ namespace DomeAscom
         return extractedPath;
       }
 
-      return currentDirectoryPath;
+      return baseDirectoryPath;
     }
 
     /// <summary>
@@ -253,8 +253,8 @@ namespace DomeAscom
         }
       }
 
-      string currentDirectoryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PlaybackHelperFileName);
-      return File.Exists(currentDirectoryPath) ? currentDirectoryPath : null;
+      string baseDirectoryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PlaybackHelperFileName);
+      return File.Exists(baseDirectoryPath) ? baseDirectoryPath : null;
     }
 
     /// <summary>
